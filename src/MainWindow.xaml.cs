@@ -276,6 +276,11 @@ public partial class MainWindow : Window
         InitializeComponent();
         this.testMode = testMode;
         GpuGrid.ItemsSource = Rows;
+        // First-run values: the mainnet pool and pin, this machine's worker name and 80 percent;
+        // saved preferences replace them below.
+        TestnetChanged(this, null);
+        WorkerName.Text = MachineWorker;
+        Duty.Text = "80";
         // the log scrolls itself: WPF scrolls a focusable control into view when it
         // is updated, which would drag the whole page left with its horizontal scrollbar
         LogBox.RequestBringIntoView += (_, e) => e.Handled = true;
