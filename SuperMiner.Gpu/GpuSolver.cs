@@ -73,6 +73,11 @@ public sealed unsafe class GpuSolver : IDisposable
 
     private static CL? api;
     private static CL Api => api ??= CL.GetApi();
+    /// <summary>
+    /// The ICD loader sets itself up on the first platform query and crashes when two threads do
+    /// that at once, so listings take turns.
+    /// </summary>
+    private static readonly object Listing = new();
 
     private readonly nint context, queue, program, kernel, found, nonces;
     private nint terms;
@@ -124,6 +129,11 @@ public sealed unsafe class GpuSolver : IDisposable
     /// No platform at all is an empty list; a missing OpenCL library throws.
     /// </summary>
     public static IReadOnlyList<GpuDevice> Devices()
+    {
+        lock (Listing) return List();
+    }
+
+    private static IReadOnlyList<GpuDevice> List()
     {
         const int PlatformNotFound = -1001, DeviceNotFound = -1;
         uint count;

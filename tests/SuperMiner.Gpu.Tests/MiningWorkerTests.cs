@@ -21,13 +21,14 @@ internal sealed class TestPool : IDisposable
     internal const string Wallet = "r8682W2Z36AmxhLepvKCiFfSPr3YwYAzgTR27EikNtJq7PTxH";
     private const string Coinbase1 = "01000000010000ffffffff1103e0930404a1b2c3d4", Coinbase2 = "0800000000000000000100";
     private const string Branch = "1111111111111111111111111111111111111111111111111111111111111111";
-    private const int NBits = 24, Height = 300000, ShareEquations = 24;
+    private const int Height = 300000;
 
     private readonly X509Certificate2 certificate;
     private readonly TcpListener listener = new(IPAddress.Loopback, 0);
     private readonly CancellationTokenSource stop = new();
     private readonly string prevHash = AbcPow.Hex(RandomNumberGenerator.GetBytes(32));
     private readonly Task serving;
+    internal int NBits = 24, ShareEquations = 24, Extranonce2Size = 4;
     internal bool Authorize = true;
     internal object? SubmitError;
     internal object? Notify;
@@ -40,7 +41,6 @@ internal sealed class TestPool : IDisposable
         using var generated = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-2), DateTimeOffset.UtcNow.AddHours(1));
         certificate = X509CertificateLoader.LoadPkcs12(generated.Export(X509ContentType.Pfx, "test"), "test");
         Pin = Convert.ToHexString(SHA256.HashData(certificate.RawData)).ToLowerInvariant();
-        Notify = new object[] { "job-1", prevHash, Coinbase1, Coinbase2, new[] { Branch }, "0x20000000", NBits, "6553f100", true, Height, ShareEquations };
         listener.Start();
         serving = Task.Run(Serve);
     }
@@ -77,7 +77,7 @@ internal sealed class TestPool : IDisposable
                     var method = document.RootElement.GetProperty("method").GetString();
                     var p = document.RootElement.GetProperty("params");
                     object? result = true, error = null;
-                    if (method == "mining.subscribe") result = new object[] { new[] { "mining.notify", "sub" }, "abcd0123", 4 };
+                    if (method == "mining.subscribe") result = new object[] { new[] { "mining.notify", "sub" }, "abcd0123", Extranonce2Size };
                     if (method == "mining.authorize") result = Authorize && p[0].GetString() == "test.00001" && p[1].GetString() == Wallet;
                     if (method == "mining.submit")
                     {
@@ -89,7 +89,11 @@ internal sealed class TestPool : IDisposable
                     }
                     await writer.WriteLineAsync(JsonSerializer.Serialize(new { id, result, error }));
                     if (method == "mining.subscribe")
-                        await writer.WriteLineAsync(JsonSerializer.Serialize(new { id = (object?)null, method = "mining.notify", @params = Notify }));
+                        await writer.WriteLineAsync(JsonSerializer.Serialize(new { id = (object?)null, method = "mining.notify", @params = Notify ?? new object[]
+                        {
+                            "job-1", prevHash, Coinbase1, Coinbase2, new[] { Branch }, "0x20000000", NBits, "6553f100",
+                            true, Height, ShareEquations
+                        } }));
                 }
             }
             catch (IOException) { }
@@ -102,7 +106,7 @@ internal sealed class TestPool : IDisposable
     /// </summary>
     private AbcPow System(string extranonce2)
     {
-        var merkle = AbcPow.Hash256(Convert.FromHexString(Coinbase1 + "04" + extranonce2 + Coinbase2));
+        var merkle = AbcPow.Hash256(Convert.FromHexString(Coinbase1 + Extranonce2Size.ToString("x2") + extranonce2 + Coinbase2));
         merkle = AbcPow.Hash256([.. merkle, .. Convert.FromHexString(Branch)]);
         var previous = Convert.FromHexString(prevHash).Reverse().ToArray();
         for (var i = 0; i < 32; i++) previous[i] ^= merkle[i];
@@ -158,6 +162,16 @@ public class MiningWorkerTests
         Assert.True(pool.Verified >= 3);
         Assert.Equal(0, pool.Invalid);
         Assert.Equal(1, pool.Connections);
+    }
+
+    [Fact]
+    public async Task UsedUpSearchSpaceWaitsForANewJob()
+    {
+        using var pool = new TestPool { NBits = 12, ShareEquations = 12, Extranonce2Size = 0 };
+        var (events, _) = await Mine(pool.Config(pool.Pin), e => Of(e, "waiting-job").Any());
+        Assert.NotEmpty(Of(events, "waiting-job"));
+        Assert.True(pool.Verified > 0);
+        Assert.Equal(0, pool.Invalid);
     }
 
     [Fact]
