@@ -84,15 +84,10 @@ public sealed class MiningWorker(MinerConfig config, GpuDevice device, Action<ob
     {
         using var tcp = new TcpClient();
         await tcp.ConnectAsync(config.Host, config.Port, token);
-        Stream stream = tcp.GetStream();
-        if (config.Tls)
-        {
-            var tls = new SslStream(stream, false, Trusted);
-            stream = tls;
+        await using Stream connection = config.Tls ? new SslStream(tcp.GetStream(), false, Trusted) : tcp.GetStream();
+        if (connection is SslStream tls)
             await tls.AuthenticateAsClientAsync(
                 new SslClientAuthenticationOptions { TargetHost = config.Host }, token);
-        }
-        await using var connection = stream;
         using var session = CancellationTokenSource.CreateLinkedTokenSource(token);
         var link = new Link(new StreamWriter(connection, new UTF8Encoding(false)) { NewLine = "\n", AutoFlush = true });
         var reading = Read(link, new StreamReader(connection, Encoding.UTF8), session.Token);
