@@ -99,6 +99,7 @@ public sealed class MiningWorker(MinerConfig config, GpuDevice device, Action<ob
                 subscribed.Result.GetArrayLength() < 3 ||
                 !subscribed.Result[2].TryGetInt32(out var size) || size is < 0 or > 8)
                 throw new InvalidDataException("mining.subscribe 的应答无效");
+            var extranonce1 = Convert.FromHexString(subscribed.Result[1].GetString()!);
             var username = config.Username(device.Index);
             var authorized = await link.Call("mining.authorize", [username, config.Wallet], reading, session.Token);
             if (authorized.Error is not null || authorized.Result.ValueKind != JsonValueKind.True)
@@ -111,7 +112,7 @@ public sealed class MiningWorker(MinerConfig config, GpuDevice device, Action<ob
                 return false;
             }
             report(new { state = "authorized" });
-            mining = Task.Run(() => Mine(solver, link, username, size, session.Token));
+            mining = Task.Run(() => Mine(solver, link, username, extranonce1, size, session.Token));
             await await Task.WhenAny(reading, mining);
             throw new IOException("连接已结束");
         }
@@ -189,7 +190,7 @@ public sealed class MiningWorker(MinerConfig config, GpuDevice device, Action<ob
     /// 2^n nonces, and each solution is submitted at once. After a launch that took t, the card
     /// rests t·(100 − duty)/duty.
     /// </summary>
-    private async Task Mine(GpuSolver solver, Link link, string username, int size, CancellationToken token)
+    private async Task Mine(GpuSolver solver, Link link, string username, byte[] extranonce1, int size, CancellationToken token)
     {
         var last = size >= 8 ? ulong.MaxValue : (1UL << (8 * size)) - 1;
         Job? job = null;
@@ -206,7 +207,7 @@ public sealed class MiningWorker(MinerConfig config, GpuDevice device, Action<ob
                 job = link.Job!;
                 counter = position = 0;
                 Array.Clear(extranonce2);
-                pow = job.System(extranonce2);
+                pow = job.System(extranonce1, extranonce2);
                 report(new { state = "job", job.Height, Equations = job.NBits, job.ShareEquations });
             }
             if (pow is null || job is null)
@@ -237,7 +238,7 @@ public sealed class MiningWorker(MinerConfig config, GpuDevice device, Action<ob
                 var bytes = new byte[8];
                 BinaryPrimitives.WriteUInt64LittleEndian(bytes, ++counter);
                 bytes.AsSpan(0, size).CopyTo(extranonce2);
-                pow = job.System(extranonce2);
+                pow = job.System(extranonce1, extranonce2);
             }
             if (config.DutyPercent < 100)
                 await Task.Delay(busy * (100 - config.DutyPercent) / config.DutyPercent, token);
@@ -322,12 +323,13 @@ public sealed class MiningWorker(MinerConfig config, GpuDevice device, Action<ob
         }
 
         /// <summary>
-        /// The system for one extranonce2: the coinbase (coinb1, a push of extranonce2, coinb2)
-        /// is folded up the merkle branches, and the seed is SHA256d of prevHash XOR that root.
+        /// The system for one extranonce2: the coinbase (coinb1, the session's extranonce1,
+        /// extranonce2, coinb2) is folded up the merkle branches, and the seed is SHA256d of
+        /// prevHash XOR that root.
         /// </summary>
-        internal AbcPow System(byte[] extranonce2)
+        internal AbcPow System(byte[] extranonce1, byte[] extranonce2)
         {
-            var merkle = AbcPow.Hash256([.. Coinbase1, (byte)extranonce2.Length, .. extranonce2, .. Coinbase2]);
+            var merkle = AbcPow.Hash256([.. Coinbase1, .. extranonce1, .. extranonce2, .. Coinbase2]);
             foreach (var branch in Branches)
                 merkle = AbcPow.Hash256([.. merkle, .. branch]);
             var seed = new byte[32];

@@ -757,14 +757,14 @@ public partial class MainWindow : Window
         // wheel.
         e.Handled = true;
         const double LinePixels = 16;
-        // A negative system value leaves the page unmoved.
+        // A system value of 0 leaves the page unmoved.
         var lines = SystemParameters.WheelScrollLines;
-        if (lines < 0) return;
+        if (lines == 0) return;
         // One notch is 120 units of delta. With Delta −240 and 3 lines per notch, the page moves
-        // down 2 × 3 × 16 = 96 pixels. A value of 0 means one viewport per notch. The result is
+        // down 2 × 3 × 16 = 96 pixels. A negative value means one viewport per notch. The result is
         // clamped to the scrollable range.
         var notches = Math.Max(1, Math.Abs(wheel.Delta) / 120);
-        var step = lines == 0 ? PageScroll.ViewportHeight : lines * LinePixels;
+        var step = lines < 0 ? PageScroll.ViewportHeight : lines * LinePixels;
         var offset = PageScroll.VerticalOffset + (wheel.Delta > 0 ? -1 : 1) * step * notches;
         PageScroll.ScrollToVerticalOffset(
             Math.Max(0, Math.Min(PageScroll.ScrollableHeight, offset)));

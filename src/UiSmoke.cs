@@ -131,133 +131,133 @@ internal static class UiSmoke
         // Bounds the whole fake-pool session to 90 seconds so a stalled client cannot hang the
         // test.
         using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(90));
-        window.TestnetMode.IsChecked = true;
-        window.PoolUrl.Text = $"stratum+ssl://127.0.0.1:{port}";
-        // The pin is the SHA-256 of the certificate's DER bytes in hex, so the client accepts only
-        // this self-signed certificate.
-        window.CertificatePin.Text = Convert.ToHexString(SHA256.HashData(cert.RawData));
-        window.WorkerName.Text = "synthetic";
-        window.WalletAddress.Text = Wallet;
-        // Only the selected GPUs are mined; keep a single one selected so the
-        // count bounds below stay meaningful.
-        var drive = window.Rows.FirstOrDefault(r => r.Selected) ?? window.Rows[0];
-        foreach (var r in window.Rows) r.Selected = r == drive;
-        // The GUI worker name must come from the shared OpenCL enumeration
-        // (StableWorkerIds).
-        var stable = GpuSolver.StableWorkerIds(window.Rows.Select(r => r.Device).ToArray());
-        var expectedWorker = "synthetic." + stable[drive.Device.Index];
-        var discrete = window.Rows.FirstOrDefault(r => GpuSolver.IsDiscrete(r.Device));
-        if (discrete != null)
-            Check(stable[discrete.Device.Index] == "00001",
-                $"discrete GPU keeps the stable worker suffix 00001 " +
-                $"[name={discrete.Device.Name} suffix={stable[discrete.Device.Index]} " +
-                $"enumIndex={discrete.Device.Index}]");
-        Check(drive.Selected && stable[drive.Device.Index].Length == 5,
-            $"worker name derived from StableWorkerIds [expected={expectedWorker} " +
-            $"selectedIndex={drive.Device.Index}]");
-
-        var extranonce1 = Convert.ToHexString(
-            RandomNumberGenerator.GetBytes(4)).ToLowerInvariant();
-        var total = 0;
-        var server = Task.Run(async () =>
-        {
-            // Two connections are accepted, one for each start/stop cycle the client loop below
-            // runs.
-            for (var round = 0; round < 2; round++)
-            {
-                using var tcp = await listener.AcceptTcpClientAsync(stop.Token);
-                using var tls = new SslStream(tcp.GetStream(), false);
-                await tls.AuthenticateAsServerAsync(new SslServerAuthenticationOptions
-                {
-                    ServerCertificate = cert
-                }, stop.Token);
-                using var reader = new StreamReader(tls, Encoding.UTF8);
-                using var writer = new StreamWriter(tls, new UTF8Encoding(false))
-                {
-                    AutoFlush = true
-                };
-                async Task Send(object message) =>
-                    await writer.WriteLineAsync(JsonSerializer.Serialize(message));
-                try
-                {
-                    // Each cycle is a fresh client job on a fresh mock header,
-                    // so round two proves wait/remine/submit after stop/start.
-                    var jobId = $"syn-{round}";
-                    // A prevHash derived from the job id gives each round a distinct but
-                    // repeatable header.
-                    var prevHash = AbcPow.Hex(AbcPow.Hash256(Encoding.UTF8.GetBytes(jobId)));
-                    var notify = new
-                    {
-                        id = (object?)null,
-                        method = "mining.notify",
-                        @params = new object[]
-                        {
-                            jobId, prevHash, Coinbase1, Coinbase2, Branches,
-                            "0x20000000", NBits,
-                            DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString("x"), true,
-                            Height, ShareEquations
-                        }
-                    };
-                    // Serves one connection until the client closes it, which ends ReadLine with
-                    // null, or until the token is cancelled.
-                    while (!stop.IsCancellationRequested)
-                    {
-                        var line = await reader.ReadLineAsync(stop.Token);
-                        if (line == null) break;
-                        using var doc = JsonDocument.Parse(line);
-                        var id = doc.RootElement;
-                        var rpcId = id.GetProperty("id").GetInt64();
-                        var method = id.GetProperty("method").GetString();
-                        var p = id.GetProperty("params");
-                        object result = true;
-                        // The subscribe result gives extranonce1 and an extranonce2 size of 4
-                        // bytes; the notify is sent only after this reply so the client knows the
-                        // subscription first.
-                        if (method == "mining.subscribe")
-                            result = new object[]
-                            {
-                                new object[] { "mining.notify", "syn-sub" },
-                                extranonce1, 4, 0
-                            };
-                        else if (method == "mining.authorize")
-                        {
-                            // Pins the GUI-derived worker name and wallet.
-                            if (p[0].GetString() != expectedWorker ||
-                                p[1].GetString() != Wallet)
-                                throw new Exception(
-                                    $"GUI credentials mismatch " +
-                                    $"(got worker={p[0].GetString()} " +
-                                    $"wallet={(p[1].GetString() == Wallet ? "ok" : "differs")}, " +
-                                    $"expected worker={expectedWorker})");
-                        }
-                        else if (method == "mining.submit")
-                        {
-                            var extra = p[2].GetString();
-                            var nonce = p[4].GetString();
-                            // The nonce hex is read as an unsigned little-endian integer, which
-                            // must match the byte order the miner used to encode it.
-                            var numeric = new BigInteger(Convert.FromHexString(nonce),
-                                isUnsigned: true, isBigEndian: false);
-                            // A share counts only if it is for the current job and its equations
-                            // verify against the header rebuilt from the submitted extranonce2.
-                            if (p[1].GetString() != jobId ||
-                                !PowFor(prevHash, extra).VerifyEquations(
-                                    numeric, Version, ShareEquations))
-                                throw new Exception("Invalid GUI GPU share");
-                            Interlocked.Increment(ref total);
-                        }
-                        await Send(new { id = rpcId, result = result, error = (object?)null });
-                        if (method == "mining.subscribe")
-                            await Send(notify);
-                    }
-                }
-                catch (IOException)
-                {
-                }
-            }
-        });
         try
         {
+            window.TestnetMode.IsChecked = true;
+            window.PoolUrl.Text = $"stratum+ssl://127.0.0.1:{port}";
+            // The pin is the SHA-256 of the certificate's DER bytes in hex, so the client accepts only
+            // this self-signed certificate.
+            window.CertificatePin.Text = Convert.ToHexString(SHA256.HashData(cert.RawData));
+            window.WorkerName.Text = "synthetic";
+            window.WalletAddress.Text = Wallet;
+            // Only the selected GPUs are mined; keep a single one selected so the
+            // count bounds below stay meaningful.
+            var drive = window.Rows.FirstOrDefault(r => r.Selected) ?? window.Rows[0];
+            foreach (var r in window.Rows) r.Selected = r == drive;
+            // The GUI worker name must come from the shared OpenCL enumeration
+            // (StableWorkerIds).
+            var stable = GpuSolver.StableWorkerIds(window.Rows.Select(r => r.Device).ToArray());
+            var expectedWorker = "synthetic." + stable[drive.Device.Index];
+            var discrete = window.Rows.FirstOrDefault(r => GpuSolver.IsDiscrete(r.Device));
+            if (discrete != null)
+                Check(stable[discrete.Device.Index] == "00001",
+                    $"discrete GPU keeps the stable worker suffix 00001 " +
+                    $"[name={discrete.Device.Name} suffix={stable[discrete.Device.Index]} " +
+                    $"enumIndex={discrete.Device.Index}]");
+            Check(drive.Selected && stable[drive.Device.Index].Length == 5,
+                $"worker name derived from StableWorkerIds [expected={expectedWorker} " +
+                $"selectedIndex={drive.Device.Index}]");
+
+            var extranonce1 = Convert.ToHexString(
+                RandomNumberGenerator.GetBytes(4)).ToLowerInvariant();
+            var total = 0;
+            var server = Task.Run(async () =>
+            {
+                // Two connections are accepted, one for each start/stop cycle the client loop below
+                // runs.
+                for (var round = 0; round < 2; round++)
+                {
+                    using var tcp = await listener.AcceptTcpClientAsync(stop.Token);
+                    using var tls = new SslStream(tcp.GetStream(), false);
+                    await tls.AuthenticateAsServerAsync(new SslServerAuthenticationOptions
+                    {
+                        ServerCertificate = cert
+                    }, stop.Token);
+                    using var reader = new StreamReader(tls, Encoding.UTF8);
+                    using var writer = new StreamWriter(tls, new UTF8Encoding(false))
+                    {
+                        AutoFlush = true
+                    };
+                    async Task Send(object message) =>
+                        await writer.WriteLineAsync(JsonSerializer.Serialize(message));
+                    try
+                    {
+                        // Each cycle is a fresh client job on a fresh mock header,
+                        // so round two proves wait/remine/submit after stop/start.
+                        var jobId = $"syn-{round}";
+                        // A prevHash derived from the job id gives each round a distinct but
+                        // repeatable header.
+                        var prevHash = AbcPow.Hex(AbcPow.Hash256(Encoding.UTF8.GetBytes(jobId)));
+                        var notify = new
+                        {
+                            id = (object?)null,
+                            method = "mining.notify",
+                            @params = new object[]
+                            {
+                                jobId, prevHash, Coinbase1, Coinbase2, Branches,
+                                "0x20000000", NBits,
+                                DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString("x"), true,
+                                Height, ShareEquations
+                            }
+                        };
+                        // Serves one connection until the client closes it, which ends ReadLine with
+                        // null, or until the token is cancelled.
+                        while (!stop.IsCancellationRequested)
+                        {
+                            var line = await reader.ReadLineAsync(stop.Token);
+                            if (line == null) break;
+                            using var doc = JsonDocument.Parse(line);
+                            var id = doc.RootElement;
+                            var rpcId = id.GetProperty("id").GetInt64();
+                            var method = id.GetProperty("method").GetString();
+                            var p = id.GetProperty("params");
+                            object result = true;
+                            // The subscribe result gives extranonce1 and an extranonce2 size of 4
+                            // bytes; the notify is sent only after this reply so the client knows the
+                            // subscription first.
+                            if (method == "mining.subscribe")
+                                result = new object[]
+                                {
+                                    new object[] { "mining.notify", "syn-sub" },
+                                    extranonce1, 4, 0
+                                };
+                            else if (method == "mining.authorize")
+                            {
+                                // Pins the GUI-derived worker name and wallet.
+                                if (p[0].GetString() != expectedWorker ||
+                                    p[1].GetString() != Wallet)
+                                    throw new Exception(
+                                        $"GUI credentials mismatch " +
+                                        $"(got worker={p[0].GetString()} " +
+                                        $"wallet={(p[1].GetString() == Wallet ? "ok" : "differs")}, " +
+                                        $"expected worker={expectedWorker})");
+                            }
+                            else if (method == "mining.submit")
+                            {
+                                var extra = p[2].GetString();
+                                var nonce = p[4].GetString();
+                                // The nonce hex is read as an unsigned little-endian integer, which
+                                // must match the byte order the miner used to encode it.
+                                var numeric = new BigInteger(Convert.FromHexString(nonce),
+                                    isUnsigned: true, isBigEndian: false);
+                                // A share counts only if it is for the current job and its equations
+                                // verify against the header rebuilt from the submitted extranonce2.
+                                if (p[1].GetString() != jobId ||
+                                    !PowFor(prevHash, extranonce1, extra).VerifyEquations(
+                                        numeric, Version, ShareEquations))
+                                    throw new Exception("Invalid GUI GPU share");
+                                Interlocked.Increment(ref total);
+                            }
+                            await Send(new { id = rpcId, result = result, error = (object?)null });
+                            if (method == "mining.subscribe")
+                                await Send(notify);
+                        }
+                    }
+                    catch (IOException)
+                    {
+                    }
+                }
+            });
             for (var round = 0; round < 2; round++)
             {
                 // One cycle per entry point: the login start first, then the GUI start.
@@ -340,11 +340,11 @@ internal static class UiSmoke
     /// Rebuilds the header seed the way the client should: coinbase with extranonce1 and
     /// extranonce2, Merkle-folded with the branches, then XORed with the byte-reversed prevHash.
     /// </summary>
-    private static AbcPow PowFor(string prevHash, string extranonce2)
+    private static AbcPow PowFor(string prevHash, string extranonce1, string extranonce2)
     {
-        // The "04" is placed between the two coinbase halves together with the submitted
-        // extranonce2.
-        var hash = AbcPow.Hash256(Convert.FromHexString(Coinbase1 + "04" + extranonce2 + Coinbase2));
+        // The extranonce1 given at subscribe and the submitted extranonce2 stand between the two
+        // coinbase halves.
+        var hash = AbcPow.Hash256(Convert.FromHexString(Coinbase1 + extranonce1 + extranonce2 + Coinbase2));
         foreach (var branch in Branches)
         {
             // Each Merkle step hashes the running 32-byte hash followed by the 32-byte branch, 64

@@ -27,6 +27,7 @@ internal sealed class TestPool : IDisposable
     private readonly TcpListener listener = new(IPAddress.Loopback, 0);
     private readonly CancellationTokenSource stop = new();
     private readonly string prevHash = AbcPow.Hex(RandomNumberGenerator.GetBytes(32));
+    private readonly string extranonce1 = AbcPow.Hex(RandomNumberGenerator.GetBytes(4));
     private readonly Task serving;
     internal int NBits = 24, ShareEquations = 24, Extranonce2Size = 4;
     internal bool Authorize = true;
@@ -77,7 +78,7 @@ internal sealed class TestPool : IDisposable
                     var method = document.RootElement.GetProperty("method").GetString();
                     var p = document.RootElement.GetProperty("params");
                     object? result = true, error = null;
-                    if (method == "mining.subscribe") result = new object[] { new[] { "mining.notify", "sub" }, "abcd0123", Extranonce2Size };
+                    if (method == "mining.subscribe") result = new object[] { new[] { "mining.notify", "sub" }, extranonce1, Extranonce2Size };
                     if (method == "mining.authorize") result = Authorize && p[0].GetString() == "test.00001" && p[1].GetString() == Wallet;
                     if (method == "mining.submit")
                     {
@@ -102,11 +103,12 @@ internal sealed class TestPool : IDisposable
     }
 
     /// <summary>
-    /// The job's system for one extranonce2, rebuilt from the coinbase and the branch.
+    /// The job's system for one extranonce2, rebuilt from coinb1, extranonce1, extranonce2, coinb2
+    /// and the branch.
     /// </summary>
     private AbcPow System(string extranonce2)
     {
-        var merkle = AbcPow.Hash256(Convert.FromHexString(Coinbase1 + Extranonce2Size.ToString("x2") + extranonce2 + Coinbase2));
+        var merkle = AbcPow.Hash256(Convert.FromHexString(Coinbase1 + extranonce1 + extranonce2 + Coinbase2));
         merkle = AbcPow.Hash256([.. merkle, .. Convert.FromHexString(Branch)]);
         var previous = Convert.FromHexString(prevHash).Reverse().ToArray();
         for (var i = 0; i < 32; i++) previous[i] ^= merkle[i];
