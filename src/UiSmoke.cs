@@ -12,12 +12,6 @@ using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using Miningcore.Abc.Consensus;
 using SuperMiner.Gpu;
-using Application = System.Windows.Application;
-using Control = System.Windows.Controls.Control;
-using MessageBox = System.Windows.MessageBox;
-using MouseEventArgs = System.Windows.Input.MouseEventArgs;
-using Orientation = System.Windows.Controls.Orientation;
-using Storyboard = System.Windows.Media.Animation.Storyboard;
 
 namespace SuperMiner.Desktop;
 
