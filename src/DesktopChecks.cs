@@ -37,8 +37,8 @@ static class DesktopChecks
             var loaded = store.Load();
             check(loaded.Wallet == "synthetic-wallet" && loaded.Worker == "synthetic-worker"
                   && loaded.AutoStart && store.StartupRegistered, "remembered address and startup state restore");
-            using (var optionKey = Registry.CurrentUser.OpenSubKey(runKey))
-                check((string)optionKey.GetValue("SyntheticStartup") == $"\"{Environment.ProcessPath}\" --startup",
+            using (var startupKey = Registry.CurrentUser.OpenSubKey(runKey))
+                check((string)startupKey.GetValue("SyntheticStartup") == $"\"{Environment.ProcessPath}\" --startup",
                     "quoted executable and startup flag registered in isolated test key");
             // Remember and AutoStart are turned off together because autostart without Remember is
             // rejected.

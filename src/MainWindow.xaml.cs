@@ -230,7 +230,7 @@ public partial class MainWindow : Window
                 token.ThrowIfCancellationRequested();
                 // Cards are measured one after another, so with the default 5 seconds, three
                 // selected cards take about 15 seconds.
-                var rate = MqBenchmark.Measure(row.Device, seconds, token).Item1;
+                var rate = MqBenchmark.Measure(row.Device, seconds, token).Rate;
                 results.Add($"{row.Device.Name}：{rate:0.00} MP/s");
                 // The delay takes the token, so a cancel also ends the wait between cards.
                 await Task.Delay(4, token);
@@ -674,9 +674,9 @@ public partial class MainWindow : Window
                 break;
             case "share-response":
                 row.Accepted = data.GetProperty("acceptedShares").GetInt64();
-                var result = data.TryGetProperty("result", out var code) &&
-                    code.ValueKind == JsonValueKind.Object &&
-                    code.TryGetProperty("state", out var shareState)
+                var result = data.TryGetProperty("result", out var resultElement) &&
+                    resultElement.ValueKind == JsonValueKind.Object &&
+                    resultElement.TryGetProperty("state", out var shareState)
                         ? "，结果：" + shareState.GetString()
                         : "";
                 text = $"份额已接收 #{row.Accepted}{result}。";

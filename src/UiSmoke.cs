@@ -201,10 +201,10 @@ internal static class UiSmoke
                             var line = await reader.ReadLineAsync(stop.Token);
                             if (line == null) break;
                             using var doc = JsonDocument.Parse(line);
-                            var id = doc.RootElement;
-                            var rpcId = id.GetProperty("id").GetInt64();
-                            var method = id.GetProperty("method").GetString();
-                            var p = id.GetProperty("params");
+                            var request = doc.RootElement;
+                            var rpcId = request.GetProperty("id").GetInt64();
+                            var method = request.GetProperty("method").GetString();
+                            var p = request.GetProperty("params");
                             object result = true;
                             // The subscribe result gives extranonce1 and an extranonce2 size of 4
                             // bytes; the notify is sent only after this reply so the client knows the
