@@ -58,7 +58,7 @@ public partial class App : Application
         var window = new MainWindow(smoke);
         MainWindow = window;
         SessionEnding += (_, _) => window.PrepareForShutdown();
-        if (e.Args.Contains("--ui-smoke"))
+        if (smoke)
         {
             window.Left = -10000;
             window.Top = -10000;
@@ -73,7 +73,7 @@ public partial class App : Application
             await window.Ready;
             window.StartOnLogin();
         }
-        if (e.Args.Contains("--ui-smoke"))
+        if (smoke)
         {
             try
             {

@@ -743,13 +743,12 @@ public partial class MainWindow : Window
         lines.Clear();
         LogBox.Clear();
     }
-    private void GpuGrid_PreviewMouseWheel(object sender, RoutedEventArgs e)
+    private void GpuGrid_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
     {
         // Scrolls the page only once the grid's own list cannot move further in the wheel
         // direction. Otherwise the grid scrolls normally.
-        if (e is not MouseWheelEventArgs wheel) return;
         if (FindScrollViewer((DependencyObject)sender) is { } inner &&
-            (wheel.Delta > 0
+            (e.Delta > 0
                 ? inner.VerticalOffset > 0
                 : inner.VerticalOffset < inner.ScrollableHeight))
             return;
@@ -763,9 +762,9 @@ public partial class MainWindow : Window
         // One notch is 120 units of delta. With Delta −240 and 3 lines per notch, the page moves
         // down 2 × 3 × 16 = 96 pixels. A negative value means one viewport per notch. The result is
         // clamped to the scrollable range.
-        var notches = Math.Max(1, Math.Abs(wheel.Delta) / 120);
+        var notches = Math.Max(1, Math.Abs(e.Delta) / 120);
         var step = lines < 0 ? PageScroll.ViewportHeight : lines * LinePixels;
-        var offset = PageScroll.VerticalOffset + (wheel.Delta > 0 ? -1 : 1) * step * notches;
+        var offset = PageScroll.VerticalOffset + (e.Delta > 0 ? -1 : 1) * step * notches;
         PageScroll.ScrollToVerticalOffset(
             Math.Max(0, Math.Min(PageScroll.ScrollableHeight, offset)));
     }
